@@ -83,7 +83,7 @@ namespace QuickCustomizer
                 if (PlayerControl.LocalPlayer != null && PlayerControl.LocalPlayer.Data != null)
                 {
                     byte colorId = (byte)PlayerControl.LocalPlayer.Data.DefaultOutfit.ColorId;
-                    if (colorId == 18 || colorId > 18)
+                    if (colorId >= 18)
                     {
                         // Find sprite renderers whose object name contains "hand"
                         SpriteRenderer[] renderers = UnityEngine.Object.FindObjectsOfType<SpriteRenderer>();
@@ -226,7 +226,7 @@ namespace QuickCustomizer
             try
             {
                 // Tabs
-                float tabWidth = (windowRect.width - 20) / 7f;
+                float tabWidth = (windowRect.width - 20) / tabNames.Length;
                 for (int i = 0; i < tabNames.Length; i++)
                 {
                     if (GUI.Button(new Rect(i * tabWidth, 10, tabWidth - 2, 30), tabNames[i]))
