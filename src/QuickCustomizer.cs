@@ -59,7 +59,7 @@ namespace QuickCustomizer
                     chatRetryTimer = 0.5f;
                     chatRetryCount++;
                     
-                    // Try posting every 0.5 seconds for up to ~7.5 seconds until local player is loaded
+                    // Try posting every 0.5 seconds for up to ~8 seconds until local player is loaded
                     if (SendWelcomeToChat() || chatRetryCount > 15)
                     {
                         pendingWelcomeChat = false;
